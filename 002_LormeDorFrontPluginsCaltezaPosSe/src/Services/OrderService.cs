@@ -1,4 +1,3 @@
-using LormeDor.Front.Plugins.Calteza.Common.Extensions;
 using LormeDor.Front.Plugins.Calteza.Common.Models;
 using LormeDor.Front.Plugins.CaltezaPosServer.CaltezaApiClient;
 using LormeDor.Front.Plugins.CaltezaPosServer.Properties;
@@ -108,14 +107,14 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
         }
 
         /// <summary>
-        /// Records RefCard on the request before validating, so the cached activation carries the
-        /// card's guid.
+        /// Validates the card first, then records RefCard on the request, so the cached activation
+        /// carries the card's guid.
         /// </summary>
         public async Task<Guid> CreateOrderForCardActivation(CardActivationOrder cardActivationOrder)
         {
             var card = await _apiClient.GetCard(cardActivationOrder.Card);
-            cardActivationOrder.RefCard = card.RefCard;
             ValidateCardForActivation(card);
+            cardActivationOrder.RefCard = card.RefCard;
 
             PluginContext.Log.Info("Начато создание заказа для активации карты Csc");
 
@@ -203,8 +202,8 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             if (!OrderExists(orderId)) throw new InvalidOperationException("Заказ не существует в iikoFront");
 
             var card = await _apiClient.GetCard(cardActivation.Card);
-            cardActivation.RefCard = card.RefCard;
             ValidateCardForActivation(card);
+            cardActivation.RefCard = card.RefCard;
 
             var order = PluginContext.Operations.GetOrderById(orderId);
             if (order.Status != OrderStatus.New) throw new InvalidOperationException("Заказ в статусе пречек или закрыт. Невозможно произвести изменения");

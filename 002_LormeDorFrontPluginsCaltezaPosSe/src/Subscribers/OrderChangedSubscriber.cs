@@ -12,10 +12,11 @@ using LormeDor.Front.Plugins.CaltezaPosServer.CaltezaApiClient;
 using LormeDor.Front.Plugins.CaltezaPosServer.Properties;
 using LormeDor.Front.Plugins.Calteza.Common.Models;
 using LormeDor.Front.Plugins.CaltezaPosServer.Services;
-using LormeDor.Front.Plugins.CaltezaPosServer.Utils;
 
 namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
 {
+    // Inside the namespace, so that its ToHashSet is chosen before System.Linq's.
+    using LormeDor.Front.Plugins.CaltezaPosServer.Utils;
   
     /// <summary>
     /// Sends each order once when it closes and once when it is deleted, and queues failed sends
@@ -149,9 +150,8 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
                 }
 
                 var payments = order.Payments;
-                // Matches the payment's own Id, not its type Id, against the configured exclusion
-                // list.
-                if (payments.Any(p => Properties.Settings.Default.ExcludePaymentTypes.Contains(p.Id)))
+                // Matches the payment's type Id against the configured exclusion list.
+                if (payments.Any(p => Properties.Settings.Default.ExcludePaymentTypes.Contains(p.Type.Id)))
                 {
                     PluginContext.Log.Info($"Заказ {order.Number} содержит списания и не будет отправлен(время открытия - {order.OpenTime}");
                     return false;
