@@ -29,6 +29,9 @@ namespace CaltezaPosServer.Tests
 
         public PluginFixture()
         {
+            // Mono's self-host keeps a pool thread for each waiting receive, also after a restart
+            // of the plug-in: more threads at hand keep later calls from waiting for new ones.
+            ThreadPool.SetMinThreads(32, 32);
             Till = new Till(Path.Combine(Path.GetTempPath(), "calteza-tests-" + Guid.NewGuid()));
             JsonConvert.PopulateObject(File.ReadAllText(Path.Combine(BaseDirectory, "till.json")), Till);
             PluginContext.Operations = Till;
@@ -37,6 +40,8 @@ namespace CaltezaPosServer.Tests
             PluginContext.Log = Log;
             StartLoyaltyService();
             Plugin = new CaltezaPosServerPlugin();
+            // A kept connection would outlive the server that a restart closes.
+            Http.DefaultRequestHeaders.ConnectionClose = true;
         }
 
         public Till Till { get; }

@@ -100,6 +100,8 @@ namespace LoyaltyService
                 response.StatusCode = 404;
             var bytes = Encoding.UTF8.GetBytes((body ?? new JObject { ["message"] = notFoundMessage }).ToString(Formatting.None));
             response.ContentType = "application/json; charset=utf-8";
+            // No connection is kept open, so none is left behind when the server stops.
+            response.KeepAlive = false;
             response.OutputStream.Write(bytes, 0, bytes.Length);
             response.Close();
         }
