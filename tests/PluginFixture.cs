@@ -40,8 +40,6 @@ namespace CaltezaPosServer.Tests
             PluginContext.Log = Log;
             StartLoyaltyService();
             Plugin = new CaltezaPosServerPlugin();
-            // A kept connection would outlive the server that a restart closes.
-            Http.DefaultRequestHeaders.ConnectionClose = true;
         }
 
         public Till Till { get; }
@@ -53,7 +51,7 @@ namespace CaltezaPosServer.Tests
         public string DataFile(string name) => Path.Combine(Till.GetDataStorageDirectoryPath(), name);
 
         public void StartLoyaltyService() =>
-            LoyaltyService = new LoyaltyServer("http://localhost:9043/", Path.Combine(BaseDirectory, "cards.json"));
+            LoyaltyService = new LoyaltyServer("http://localhost:9043/", Path.Combine(BaseDirectory, "cards.json"), DataFile("loyaltyOrders.json"));
 
         public void RestartPlugin()
         {

@@ -33,13 +33,32 @@ namespace CaltezaPosServer.Tests
                 return Fixture.LoyaltyService.Returns.Contains(order.Number.ToString());
         }
 
-        private string[] Pooled(string pool, string numberField) =>
-            File.Exists(Fixture.DataFile(pool))
-                ? JArray.Parse(File.ReadAllText(Fixture.DataFile(pool))).Select(o => (string)o[numberField]).ToArray()
-                : new string[0];
+        /// <summary>A file of the data folder; empty while it is missing or being written.</summary>
+        private string DataFileText(string name)
+        {
+            try
+            {
+                return File.ReadAllText(Fixture.DataFile(name));
+            }
+            catch (IOException)
+            {
+                return "";
+            }
+        }
 
-        private bool FileHolds(string cache, IOrder order) =>
-            File.Exists(Fixture.DataFile(cache)) && File.ReadAllText(Fixture.DataFile(cache)).Contains(order.Id.ToString());
+        private string[] Pooled(string pool, string numberField)
+        {
+            try
+            {
+                return JArray.Parse(DataFileText(pool)).Select(o => (string)o[numberField]).ToArray();
+            }
+            catch (JsonReaderException)
+            {
+                return new string[0];
+            }
+        }
+
+        private bool FileHolds(string cache, IOrder order) => DataFileText(cache).Contains(order.Id.ToString());
 
         private HttpResponseMessage BoundCard(IOrder order) => Send(HttpMethod.Get, $"orders/{order.Id}/bindedcard");
 

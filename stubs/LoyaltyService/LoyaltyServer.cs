@@ -1,5 +1,5 @@
 // Stand-in for the loyalty service (an HTTP server that can't be had here): looks cards up in a
-// JSON file, keeps and prints the orders it is sent (refusing one it already holds), and answers
+// JSON file, keeps in a file and prints the orders it is sent (refusing one it already holds), and answers
 // returns of the orders it holds.
 using System;
 using System.Collections.Generic;
@@ -19,10 +19,15 @@ namespace LoyaltyService
     {
         private readonly HttpListener _listener = new HttpListener();
         private readonly List<JObject> _cards;
+        private readonly string _ordersFile;
 
-        public LoyaltyServer(string prefix, string cardsFile)
+        /// <summary>Orders received are kept in ordersFile, so a return finds them after a restart.</summary>
+        public LoyaltyServer(string prefix, string cardsFile, string ordersFile)
         {
             _cards = JArray.Parse(File.ReadAllText(cardsFile)).Cast<JObject>().ToList();
+            _ordersFile = ordersFile;
+            if (File.Exists(ordersFile))
+                Orders.AddRange(JArray.Parse(File.ReadAllText(ordersFile)).Cast<JObject>());
             _listener.Prefixes.Add(prefix);
             _listener.Start();
             Task.Run(Listen);
@@ -75,6 +80,7 @@ namespace LoyaltyService
                     return;
                 }
                 Orders.Add(order);
+                File.WriteAllText(_ordersFile, new JArray(Orders).ToString());
                 Console.WriteLine("Получен заказ: " + order);
                 Reply(response, new JObject { ["message"] = "Заказ принят" });
             }
@@ -109,7 +115,8 @@ namespace LoyaltyService
         public static void Main(string[] args)
         {
             var prefix = args.Length > 0 ? args[0] : "http://localhost:9043/";
-            using (new LoyaltyServer(prefix, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cards.json")))
+            var directory = AppDomain.CurrentDomain.BaseDirectory;
+            using (new LoyaltyServer(prefix, Path.Combine(directory, "cards.json"), Path.Combine(directory, "orders.json")))
             {
                 Console.WriteLine($"Сервис лояльности (стенд) слушает {prefix}");
                 Thread.Sleep(Timeout.Infinite);
