@@ -33,12 +33,16 @@ namespace CaltezaPosServer.Tests
                 return Fixture.LoyaltyService.Returns.Contains(order.Number.ToString());
         }
 
-        /// <summary>A file of the data folder; empty while it is missing or being written.</summary>
+        /// <summary>
+        /// A file of the data folder, read so as not to stand in the way of the plug-in writing it;
+        /// empty while it is missing.
+        /// </summary>
         private string DataFileText(string name)
         {
             try
             {
-                return File.ReadAllText(Fixture.DataFile(name));
+                using (var file = new FileStream(Fixture.DataFile(name), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    return new StreamReader(file).ReadToEnd();
             }
             catch (IOException)
             {

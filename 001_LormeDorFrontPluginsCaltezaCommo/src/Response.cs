@@ -1,7 +1,7 @@
 namespace LormeDor.Front.Plugins.Calteza.Common.Models
 {
     /// <summary>
-    /// Тело ответа на запросы по заказам.
+    /// The message body that the order calls answer with.
     /// </summary>
     public class Response
     {
