@@ -60,7 +60,7 @@ namespace CaltezaPosServer.Tests
             var order = Till.MakeOrder("Капучино");
 
             Assert.Equal("1001", (string)Json(BindCard(order, "1001"))["Number"]);
-            Assert.Equal("1001", (string)Json(Send(HttpMethod.Get, $"orders/{order.Id}/bindedcard"))["Number"]);
+            Assert.Equal("1001", (string)Json(BoundCard(order))["Number"]);
         }
 
         [Fact]
@@ -69,7 +69,7 @@ namespace CaltezaPosServer.Tests
             var order = Till.MakeOrder("Капучино");
 
             AssertAnswer(HttpStatusCode.BadRequest, "Карта не существует в csc", BindCard(order, "9999"));
-            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, $"orders/{order.Id}/bindedcard").StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, BoundCard(order).StatusCode);
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace CaltezaPosServer.Tests
             Assert.Equal("Обычный заказ", order.OrderType.Name);
             Assert.Equal(PluginFixture.TableId, order.Tables.Single().Id);
             Assert.Equal("Кассир", order.Waiter.Name);
-            Assert.Equal("1001", (string)Json(Send(HttpMethod.Get, $"orders/{order.Id}/bindedcard"))["Number"]);
+            Assert.Equal("1001", (string)Json(BoundCard(order))["Number"]);
         }
 
         [Theory]
@@ -81,7 +81,7 @@ namespace CaltezaPosServer.Tests
 
             AssertAnswer(HttpStatusCode.OK, "Успешно отредактирован заказ для начисления бонусов.", response);
             Assert.Equal(new[] { "Капучино x1", "Бонусы CSC x999", "Бонусы CSC x501" }, Lines(order));
-            Assert.Equal("1001", (string)Json(Send(HttpMethod.Get, $"orders/{order.Id}/bindedcard"))["Number"]);
+            Assert.Equal("1001", (string)Json(BoundCard(order))["Number"]);
         }
 
         [Fact]

@@ -113,6 +113,8 @@ namespace CaltezaPosServer.Tests
 
         protected HttpResponseMessage BindCard(IOrder order, string card) => Send(HttpMethod.Get, $"orders/{order.Id}/bindcard/{card}");
 
+        protected HttpResponseMessage BoundCard(IOrder order) => Send(HttpMethod.Get, $"orders/{order.Id}/bindedcard");
+
         protected HttpResponseMessage Pay(IOrder order, decimal sum) =>
             Send(HttpMethod.Post, "orders/pay", new { OrderId = order.Id, PaymentTypeId = PluginFixture.BonusPaymentTypeId, Sum = sum });
 

@@ -64,8 +64,6 @@ namespace CaltezaPosServer.Tests
 
         private bool FileHolds(string cache, IOrder order) => DataFileText(cache).Contains(order.Id.ToString());
 
-        private HttpResponseMessage BoundCard(IOrder order) => Send(HttpMethod.Get, $"orders/{order.Id}/bindedcard");
-
         [Fact]
         public void Closed_order_is_reported_with_its_lines_payments_and_card()
         {

@@ -90,10 +90,10 @@ namespace Resto.Front.Api.V5
         }
 
         public void AddDiscount(IDiscountType discountType, IOrder order, ICredentials credentials) =>
-            Change(order.Id, o => o.Discounts = o.Discounts.Append(new DiscountItem { DiscountType = discountType }).ToArray());
+            Change((Order)order, o => o.Discounts = o.Discounts.Append(new DiscountItem { DiscountType = discountType }).ToArray());
 
         public void DeleteDiscount(IDiscountItem discount, IOrder order, ICredentials credentials) =>
-            Change(order.Id, o => o.Discounts = o.Discounts.Where(d => d != discount).ToArray());
+            Change((Order)order, o => o.Discounts = o.Discounts.Where(d => d != discount).ToArray());
 
         public void AddNotificationMessage(string message, string source) => Console.WriteLine($"[{source}] {message}");
 
@@ -140,11 +140,11 @@ namespace Resto.Front.Api.V5
         {
             var type = PaymentTypes.FirstOrDefault(t => string.Equals(t.Name, paymentTypeName, StringComparison.OrdinalIgnoreCase))
                        ?? throw new EntityNotFoundException($"Тип оплаты «{paymentTypeName}» не найден");
-            Change(FindOrder(orderNumber).Id, o => o.Payments = o.Payments.Append(new PaymentItem { Type = type, Sum = sum }).ToArray());
+            Change(FindOrder(orderNumber), o => o.Payments = o.Payments.Append(new PaymentItem { Type = type, Sum = sum }).ToArray());
         }
 
         public void CloseOrder(int orderNumber) =>
-            Change(FindOrder(orderNumber).Id, o =>
+            Change(FindOrder(orderNumber), o =>
             {
                 if (o.Status == OrderStatus.Closed || o.Status == OrderStatus.Deleted)
                     throw new FrontApiException($"Заказ {o.Number} уже закрыт или удален");
@@ -153,7 +153,7 @@ namespace Resto.Front.Api.V5
             });
 
         public void DeleteOrder(int orderNumber) =>
-            Change(FindOrder(orderNumber).Id, o =>
+            Change(FindOrder(orderNumber), o =>
             {
                 if (o.Status == OrderStatus.Deleted)
                     throw new FrontApiException($"Заказ {o.Number} уже удален");
@@ -191,11 +191,10 @@ namespace Resto.Front.Api.V5
             _orders.Add(order);
         }
 
-        private void Change(Guid orderId, Action<Order> change)
+        private void Change(Order order, Action<Order> change)
         {
             lock (_sync)
             {
-                var order = (Order)GetOrderById(orderId);
                 change(order);
                 _orderChanged.OnNext(order);
             }
