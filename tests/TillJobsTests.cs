@@ -68,21 +68,25 @@ namespace CaltezaPosServer.Tests
         public void Closed_order_is_reported_with_its_lines_payments_and_card()
         {
             var order = Till.MakeOrder("Капучино+Сироп", "Круассан");
+            var twoCroissants = Till.CreateEditSession();
+            twoCroissants.AddOrderProductItem(2, Till.Products.Single(p => p.Name == "Круассан"), order, order.Guests[0], null, OrderItemCourse.Main);
+            Till.SubmitChanges(Till.Users[0], twoCroissants);
             BindCard(order, "1001");
             WaitFor(() => order.Discounts.Any());
             Pay(order, 100);
             Till.AddPayment(order.Number, 100, "Бонусы");
             Till.AddPayment(order.Number, 200, "Банковская карта");
-            Till.AddPayment(order.Number, 100, "Наличные");
+            Till.AddPayment(order.Number, 400, "Наличные");
 
             Till.CloseOrder(order.Number);
 
             var posted = WaitForPostedOrder(order);
             var lines = posted["orderdetails"];
-            Assert.Equal(new[] { "Сироп", "Капучино", "Круассан" }, lines.Select(l => (string)l["name"]));
+            Assert.Equal(new[] { "Сироп", "Капучино", "Круассан", "Круассан" }, lines.Select(l => (string)l["name"]));
             Assert.Equal(new[] { 180m, 162m, 1m, 0m }, new[] { "price", "price_release", "discount", "is_bonus_buy" }.Select(f => (decimal)lines[1][f]));
+            Assert.Equal(new[] { 150m, 135m, 1m, 2m }, new[] { "price", "price_release", "discount", "qty" }.Select(f => (decimal)lines[3][f]));
             Assert.Equal("Добавки", (string)lines[0]["category"]);
-            Assert.Equal(new[] { 324m, 200m, 100m, 100m, 76m, 0m, 1m },
+            Assert.Equal(new[] { 594m, 200m, 100m, 400m, 106m, 0m, 1m },
                 new[] { "total", "bank_pay", "bonus_pay", "cash_pay", "cash_change", "bonus_buy", "guests" }.Select(f => (decimal)posted[f]));
             Assert.Equal("1001", (string)posted["card_number"]);
             Assert.Equal("c5a0e2f4-1001-4c3b-9d2e-000000001001", (string)posted["card_ref"]);
@@ -113,12 +117,13 @@ namespace CaltezaPosServer.Tests
         }
 
         [Fact]
-        public void Deleted_closed_order_sends_its_return_and_deleted_open_order_sends_nothing()
+        public void Order_closed_before_a_restart_and_deleted_after_it_sends_its_return_and_deleted_open_order_sends_nothing()
         {
             var open = Till.MakeOrder("Круассан");
             Till.DeleteOrder(open.Number);
             var closed = ClosedOrder();
             WaitForPostedOrder(closed);
+            Fixture.RestartPlugin();
 
             Till.DeleteOrder(closed.Number);
 

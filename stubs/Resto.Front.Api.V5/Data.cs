@@ -196,7 +196,7 @@ namespace Resto.Front.Api.V5.Data.Orders
     /// An order of the stand-in till. Its lists are replaced whole on each change, so a reader
     /// on another thread always sees a complete list.
     /// </summary>
-    public class Order : IOrder, INewOrderStub
+    public class Order : IOrder
     {
         public Order(IEnumerable<ITable> tables)
         {

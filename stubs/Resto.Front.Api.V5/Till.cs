@@ -200,6 +200,12 @@ namespace Resto.Front.Api.V5
             }
         }
 
+        /// <summary>An order made in an edit session; the order itself only once it is submitted.</summary>
+        private class NewOrder : INewOrderStub
+        {
+            public Order Order;
+        }
+
         /// <summary>Changes kept until SubmitChanges applies them, and the orders they touch.</summary>
         private class EditSession : IEditSession, IEditSessionResult
         {
@@ -208,9 +214,9 @@ namespace Resto.Front.Api.V5
 
             public INewOrderStub CreateOrder(IEnumerable<ITable> tables)
             {
-                var order = new Order(tables);
-                Edit(order, (till, user) => till.Open(order, user));
-                return order;
+                var newOrder = new NewOrder { Order = new Order(tables) };
+                Edit(newOrder, (till, user) => till.Open(newOrder.Order, user));
+                return newOrder;
             }
 
             public IOrderGuestStub AddOrderGuest(string name, IOrderStub order)
@@ -228,7 +234,7 @@ namespace Resto.Front.Api.V5
 
             public IOrder Get(INewOrderStub order) => Order(order);
 
-            private static Order Order(IOrderStub order) => (Order)order;
+            private static Order Order(IOrderStub order) => order as Order ?? ((NewOrder)order).Order;
 
             private void Edit(IOrderStub order, Action<Till, User> change)
             {

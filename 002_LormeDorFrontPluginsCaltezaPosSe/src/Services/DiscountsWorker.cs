@@ -59,7 +59,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
 
                     foreach (var item in order.Items)
                     {
-                            products.Add(item as IOrderProductItem);
+                            if (item is IOrderProductItem productItem) products.Add(productItem);
                     }
                     
                     if (products != null)

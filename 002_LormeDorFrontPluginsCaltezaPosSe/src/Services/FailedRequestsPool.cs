@@ -87,9 +87,9 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
                 // is written back to disk for the next attempt.
                 await _apiClient.PostOrder(order);
                 PluginContext.Log.Info($"Из пула успешно отправлен заказ (заказ №{order.Number} время открытия: {order.DateOpen})");
-                // The order is removed from the same list that SendAll is iterating; this runs
-                // only after the await, once ToList has already built every task.
-                _ordersToSend.Remove(order);
+                // The order is removed from the list that SendAll copied; sends finish on pool
+                // threads at once, so removals and writes of the list take its lock.
+                lock (_ordersToSend) _ordersToSend.Remove(order);
                 return true;
             }
             catch (Exception)
@@ -108,7 +108,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             {
                 await _apiClient.ReturnOrder(order.Item1, order.Item2);
                 PluginContext.Log.Info($"Из пула успешно отправлен возврат (заказ №{order.Item1})");
-                _returnsToSend.Remove(order);
+                lock (_returnsToSend) _returnsToSend.Remove(order);
                 return true;
             }
             catch (Exception)
@@ -137,42 +137,51 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             }
 
             _sendIsRunning = true;
-            PluginContext.Log.Info($"Заказов в пуле: {_ordersToSend.Count}");
-
-            // Every pending order is posted at once, not one after another; with three orders,
-            // three requests are in flight together.
-            var orderSendTasks = _ordersToSend.Select(TrySendOrder).ToList();
-            var sendResults = await Task.WhenAll(orderSendTasks);
-
-            // Returns are held back while any order is still unsent, so a return is not sent ahead
-            // of an order that remains in the pool.
-            if (sendResults.Any(c => c == false))
+            // The flag is cleared on every exit, also when writing the pool throws, or every later
+            // SendAll would return at once.
+            try
             {
-                SerializePool();
-                PluginContext.Log.Warn($"Часть заказов из пула не отправилась, неуспешно:{sendResults.Count(r => !r)} успешно:{sendResults.Count(r => r)}");
+                PluginContext.Log.Info($"Заказов в пуле: {_ordersToSend.Count}");
 
-                // The flag must be cleared on this early exit too, or every later SendAll would
-                // return at once.
+                // Every pending order is posted at once, not one after another; with three orders,
+                // three requests are in flight together. They start from a copy taken under the
+                // list's lock, as a send that fails meanwhile adds to the list.
+                List<CaltezaOrder> ordersToSend;
+                lock (_ordersToSend) ordersToSend = _ordersToSend.ToList();
+                var orderSendTasks = ordersToSend.Select(TrySendOrder).ToList();
+                var sendResults = await Task.WhenAll(orderSendTasks);
+
+                // Returns are held back while any order is still unsent, so a return is not sent
+                // ahead of an order that remains in the pool.
+                if (sendResults.Any(c => c == false))
+                {
+                    SerializePool();
+                    PluginContext.Log.Warn($"Часть заказов из пула не отправилась, неуспешно:{sendResults.Count(r => !r)} успешно:{sendResults.Count(r => r)}");
+                    return;
+                }
+
+                PluginContext.Log.Info($"Возвратов в пуле: {_returnsToSend.Count}");
+                
+                List<Tuple<int, DateTime>> returnsToSend;
+                lock (_returnsToSend) returnsToSend = _returnsToSend.ToList();
+                var orderReturnTasks = returnsToSend.Select(TrySendReturn).ToList();
+                var returnResuts = await Task.WhenAll(orderReturnTasks);
+
+                // Failed returns are only logged here; the list is saved again after this block in
+                // both cases.
+                if (returnResuts.Any(c => c == false))
+                {
+                    SerializePool();
+
+                    PluginContext.Log.Warn($"Часть возвратов из пула не отправилась, неуспешно:{returnResuts.Count(r => !r)} успешно:{returnResuts.Count(r => r)}");
+                }
+
+                SerializePool();
+            }
+            finally
+            {
                 _sendIsRunning = false;
-                return;
             }
-
-            PluginContext.Log.Info($"Возвратов в пуле: {_returnsToSend.Count}");
-            
-            var orderReturnTasks = _returnsToSend.Select(TrySendReturn).ToList();
-            var returnResuts = await Task.WhenAll(orderReturnTasks);
-
-            // Failed returns are only logged here; the list is saved again after this block in
-            // both cases.
-            if (returnResuts.Any(c => c == false))
-            {
-                SerializePool();
-
-                PluginContext.Log.Warn($"Часть возвратов из пула не отправилась, неуспешно:{returnResuts.Count(r => !r)} успешно:{returnResuts.Count(r => r)}");
-            }
-
-            SerializePool();
-            _sendIsRunning = false;
         }
 
         /// <summary>
@@ -182,8 +191,8 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
         {
             // Both lists are rewritten in full, so the files always mirror what is left in memory
             // after a send.
-            File.WriteAllText(_orderToSendCachePath, JsonConvert.SerializeObject(_ordersToSend));
-            File.WriteAllText(_orderToReturnCachePath, JsonConvert.SerializeObject(_returnsToSend));
+            lock (_ordersToSend) File.WriteAllText(_orderToSendCachePath, JsonConvert.SerializeObject(_ordersToSend));
+            lock (_returnsToSend) File.WriteAllText(_orderToReturnCachePath, JsonConvert.SerializeObject(_returnsToSend));
         }
         
         /// <summary>
@@ -196,8 +205,11 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
 
             // The file is rewritten after every add so a queued order survives a restart before
             // SendAll runs.
-            _ordersToSend.Add(order);
-            File.WriteAllText(_orderToSendCachePath, JsonConvert.SerializeObject(_ordersToSend));
+            lock (_ordersToSend)
+            {
+                _ordersToSend.Add(order);
+                File.WriteAllText(_orderToSendCachePath, JsonConvert.SerializeObject(_ordersToSend));
+            }
         }
 
         /// <summary>
@@ -211,8 +223,11 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
 
             // CloseTime is read through Value, so the order must already be closed; with no close
             // time this throws InvalidOperationException and nothing is queued.
-            _returnsToSend.Add(new Tuple<int, DateTime>(order.Number, order.CloseTime.Value));
-            File.WriteAllText(_orderToReturnCachePath, JsonConvert.SerializeObject(_returnsToSend));
+            lock (_returnsToSend)
+            {
+                _returnsToSend.Add(new Tuple<int, DateTime>(order.Number, order.CloseTime.Value));
+                File.WriteAllText(_orderToReturnCachePath, JsonConvert.SerializeObject(_returnsToSend));
+            }
         }
 
         #endregion

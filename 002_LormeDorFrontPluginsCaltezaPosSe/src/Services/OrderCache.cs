@@ -35,6 +35,11 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
         /// </summary>
         private readonly IDisposable _subscription;
 
+        /// <summary>
+        /// Блокировка записи файла кэша
+        /// </summary>
+        private readonly object _fileLock = new object();
+
         #endregion
 
         /// <summary>
@@ -104,11 +109,15 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             // An existing entry for the same order id is replaced by the new data, not merged.
             _cache.AddOrUpdate(orderId, param, (guid, value) => param);
             // The file is written on a background task so the caller does not wait on disk; the
-            // snapshot is taken when the task runs, so it may already include later changes.
+            // snapshot is taken under the file lock when the task runs, so the last write holds
+            // the latest changes.
             Task.Run(() =>
             {
-                Dictionary<Guid, T> cache = _cache.ToDictionary(t => t.Key, t => t.Value);
-                File.WriteAllText(_cacheFilePath, JsonConvert.SerializeObject(cache));
+                lock (_fileLock)
+                {
+                    Dictionary<Guid, T> cache = _cache.ToDictionary(t => t.Key, t => t.Value);
+                    File.WriteAllText(_cacheFilePath, JsonConvert.SerializeObject(cache));
+                }
             });
         }
         
@@ -142,8 +151,11 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             
             // The file is rewritten after the cleanup so removed orders do not come back on the
             // next load.
-            Dictionary<Guid, T> cache = _cache.ToDictionary(t => t.Key, t => t.Value);
-            File.WriteAllText(_cacheFilePath, JsonConvert.SerializeObject(cache));
+            lock (_fileLock)
+            {
+                Dictionary<Guid, T> cache = _cache.ToDictionary(t => t.Key, t => t.Value);
+                File.WriteAllText(_cacheFilePath, JsonConvert.SerializeObject(cache));
+            }
         }
     }
 }

@@ -83,12 +83,13 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             var size = PluginContext.Operations.GetProductSizeById(bonusProduct.Id);
 
             // Bonus amounts are split into lines of at most 999 units each. For example, 2500
-            // gives two lines of 999 and one line of 502.
+            // gives two lines of 999 and one line of 502, and 1998 two lines of 999.
             if (bonusBuyOrder.BonusAmount > 999)
             {
                 for (var i = 0; i < bonusBuyOrder.BonusAmount / 999; i++)
                     editSession.AddOrderProductItem(999, bonusProduct, newOrder, guest, size, OrderItemCourse.Main);
-                editSession.AddOrderProductItem(bonusBuyOrder.BonusAmount % 999, bonusProduct, newOrder, guest, size, OrderItemCourse.Main);
+                if (bonusBuyOrder.BonusAmount % 999 != 0)
+                    editSession.AddOrderProductItem(bonusBuyOrder.BonusAmount % 999, bonusProduct, newOrder, guest, size, OrderItemCourse.Main);
             }
             else
                 editSession.AddOrderProductItem(bonusBuyOrder.BonusAmount, bonusProduct, newOrder, guest, size, OrderItemCourse.Main);
@@ -161,7 +162,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             if (order.Status != OrderStatus.New) throw new InvalidOperationException("Заказ в статусе пречек или закрыт. Невозможно произвести изменения");
             PluginContext.Log.Info("Начато изменение заказа для пополнения карты Csc");
 
-            var orderStub = order as INewOrderStub;
+            IOrderStub orderStub = order;
             // New items go to the first guest of the order.
             var guestStub = order.Guests.First();
 
@@ -177,7 +178,8 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             {
                 for (var i = 0; i < bonusBuy.BonusAmount / 999; i++)
                     editSession.AddOrderProductItem(999, bonusProduct, orderStub, guestStub, size, OrderItemCourse.Main);
-                editSession.AddOrderProductItem(bonusBuy.BonusAmount % 999, bonusProduct, orderStub, guestStub, size, OrderItemCourse.Main);
+                if (bonusBuy.BonusAmount % 999 != 0)
+                    editSession.AddOrderProductItem(bonusBuy.BonusAmount % 999, bonusProduct, orderStub, guestStub, size, OrderItemCourse.Main);
             }
             else
                 editSession.AddOrderProductItem(bonusBuy.BonusAmount, bonusProduct, orderStub, guestStub, size, OrderItemCourse.Main);
@@ -209,7 +211,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             if (order.Status != OrderStatus.New) throw new InvalidOperationException("Заказ в статусе пречек или закрыт. Невозможно произвести изменения");
             PluginContext.Log.Info("Начато изменение заказа для пополнения карты Csc");
 
-            var orderStub = order as INewOrderStub;
+            IOrderStub orderStub = order;
             var guestStub = order.Guests.First();
 
             var editSession = PluginContext.Operations.CreateEditSession();
@@ -350,7 +352,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
 
             var orderItems = new List<IOrderProductItem>();
             foreach (var item in order.Items)
-                orderItems.Add(item as IOrderProductItem);
+                if (item is IOrderProductItem productItem) orderItems.Add(productItem);
 
             if (orderItems != null)
                 if (orderItems.Any(p => p.Product.Name.Contains(Settings.Default.BonusProductName)))

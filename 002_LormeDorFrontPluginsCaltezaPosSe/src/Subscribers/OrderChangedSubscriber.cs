@@ -48,9 +48,9 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
 
             // Orders already closed at startup are seeded, so a restart does not resend them.
             _closedOrderIds = PluginContext.Operations.GetOrders().Where(o => o.Status == OrderStatus.Closed).Select(o => o.Id).ToHashSet();
-            // This set is seeded with closed orders too, so an order closed before startup and
-            // deleted afterwards is not reported as a return.
-            _returnedOrderIds = PluginContext.Operations.GetOrders().Where(o => o.Status == OrderStatus.Closed).Select(o => o.Id).ToHashSet();
+            // Orders already deleted at startup are seeded, so a restart does not resend their
+            // returns; an order closed before startup and deleted afterwards is reported.
+            _returnedOrderIds = PluginContext.Operations.GetOrders().Where(o => o.Status == OrderStatus.Deleted).Select(o => o.Id).ToHashSet();
 
             var watchOrderChanged = new CompositeDisposable();
             // The id is recorded before the async send starts, so repeated change notifications
@@ -234,9 +234,9 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
             cscOrder.Orderdetails = new System.Collections.Generic.List<CaltezaOrder.Product>();
             foreach (var item in order.Items.Where(i => i.Deleted == false))
             {
-                // Every non-deleted item is assumed to be a product item; any other item type
-                // makes orderItem null.
+                // Only product items are reported; any other item type is skipped.
                 var orderItem = item as IOrderProductItem;
+                if (orderItem == null) continue;
                 var product = new CaltezaOrder.Product();
 
                 product.Name = orderItem.Product.Name;
@@ -246,9 +246,8 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
                 product.PriceRelease = orderItem.Amount != 0 ? orderItem.ResultSum / orderItem.Amount : 0;
                 product.NomRef = orderItem.Id;
                 product.Qty = orderItem.Amount;
-                // This compares the line result sum against the unit price, so multi-unit lines
-                // can be flagged as discounted or not purely by quantity.
-                product.Discount = (orderItem.ResultSum < orderItem.Price) ? 1 : 0;
+                // A line is discounted when its result sum is below its cost before discounts.
+                product.Discount = (orderItem.ResultSum < orderItem.Cost) ? 1 : 0;
                 // Name checks are substring matches, and the bonus product takes precedence over
                 // the card product.
                 if (product.Name.Contains(Settings.Default.BonusProductName))
@@ -271,7 +270,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
                     mod.PriceRelease = (assignedModifier.Amount != 0) ? assignedModifier.ResultSum / assignedModifier.Amount : 0;
                     mod.NomRef = assignedModifier.Id;
                     mod.Qty = assignedModifier.Amount;
-                    mod.Discount = (assignedModifier.ResultSum < assignedModifier.Price) ? 1 : 0;
+                    mod.Discount = (assignedModifier.ResultSum < assignedModifier.Cost) ? 1 : 0;
                     mod.Category = assignedModifier.Product.Category?.Name ?? "";
                     cscOrder.Orderdetails.Add(mod);
                 }
