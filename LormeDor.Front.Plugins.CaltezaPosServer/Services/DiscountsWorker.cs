@@ -21,11 +21,11 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
         private volatile bool _requestStop;
 
         private readonly Thread _discountThread;
-        private readonly IOrderCache<LoyaltyCard> _checkinCache;
+        private readonly IOrderCache<LoyaltyCard> _cardBindings;
 
-        public DiscountsWorker(IOrderCache<LoyaltyCard> checkinCache)
+        public DiscountsWorker(IOrderCache<LoyaltyCard> cardBindings)
         {
-            _checkinCache = checkinCache;
+            _cardBindings = cardBindings;
             _discountThread = new Thread(ApplyDiscountsInBackground) { IsBackground = true };
             _discountThread.Start();
         }
@@ -43,11 +43,11 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             while (!_requestStop)
             {
                 // A snapshot is taken so the cache can change while this pass iterates.
-                var check_guests = _checkinCache.ToDictionary(t => t.Key, t => t.Value);
+                var cardBindings = _cardBindings.ToDictionary(t => t.Key, t => t.Value);
                     
-                foreach (var t in check_guests)
+                foreach (var cardBinding in cardBindings)
                 {
-                    var order = PluginContext.Operations.TryGetOrderById(t.Key);
+                    var order = PluginContext.Operations.TryGetOrderById(cardBinding.Key);
                     // Only orders in New status are touched; closed or missing orders are skipped
                     // each pass.
                     if (order == null || order.Status != OrderStatus.New)
@@ -59,60 +59,57 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
 
                     foreach (var item in order.Items)
                     {
-                            if (item is IOrderProductItem productItem) products.Add(productItem);
+                        if (item is IOrderProductItem productItem) products.Add(productItem);
                     }
                     
-                    if (products != null)
+                    try
                     {
-                        try
+                        #region Debug
+                        PluginContext.Log.Info("------------------------------------DEBUG------------------------------------");
+                        PluginContext.Log.Info("Order's items:");
+                        foreach (var orderProductItem in products)
                         {
-                            #region Debug
-                            PluginContext.Log.Info("------------------------------------DEBUG------------------------------------");
-                            PluginContext.Log.Info("Order's items:");
-                            foreach (var _orderProductItem in products)
-                            {
-                                PluginContext.Log.Info(_orderProductItem.Product.Name ?? "");
-                            }
-                            PluginContext.Log.Info("------------------------------------DEBUG------------------------------------");
-                            #endregion
+                            PluginContext.Log.Info(orderProductItem.Product.Name ?? "");
+                        }
+                        PluginContext.Log.Info("------------------------------------DEBUG------------------------------------");
+                        #endregion
 
-                            // Orders that sell a bonus product or a card product get no discounts:
-                            // all of their discounts are removed, and no discount is applied.
-                            if (products.Where(i => i.Product.Name.Contains(Properties.Settings.Default.BonusProductName) || i.Product.Name.Contains(Properties.Settings.Default.CscCardProductName)).Any())
-                            {
-                                foreach (var discount in order.Discounts)
-                                {
-                                    try
-                                    {
-                                        PluginContext.Operations.DeleteDiscount(discount, order, PluginContext.Operations.GetCaltezaUserCredentials());
-                                    }
-                                    catch (Exception)
-                                    {
-                                        
-                                    }
-                                }
-                                continue;
-                            }
-                        }
-                        catch(Exception ex)
+                        // Orders that sell a bonus product or a card product get no discounts:
+                        // all of their discounts are removed, and no discount is applied.
+                        if (products.Where(i => i.Product.Name.Contains(Settings.Default.BonusProductName) || i.Product.Name.Contains(Settings.Default.CscCardProductName)).Any())
                         {
-                            PluginContext.Log.Info("ApplyDiscountBackground: " + ex.ToString());
+                            foreach (var discount in order.Discounts)
+                            {
+                                try
+                                {
+                                    PluginContext.Operations.DeleteDiscount(discount, order, PluginContext.Operations.GetCaltezaUserCredentials());
+                                }
+                                catch (Exception)
+                                {
+                                    
+                                }
+                            }
+                            continue;
                         }
+                    }
+                    catch(Exception ex)
+                    {
+                        PluginContext.Log.Info("ApplyDiscountBackground: " + ex.ToString());
                     }
                     // The discount type must contain "csc" and the card category in its name,
                     // compared case-insensitively; the first match is used.
-                    var discount_name = PluginContext.Operations.GetDiscountTypes().Where(d => d.Name.ToLower().Contains("csc")).Where(d => d.Name.ToLower().Contains(t.Value.Category.ToLower())).FirstOrDefault();
+                    var discountType = PluginContext.Operations.GetDiscountTypes().Where(d => d.Name.ToLower().Contains("csc")).Where(d => d.Name.ToLower().Contains(cardBinding.Value.Category.ToLower())).FirstOrDefault();
 
-                    if (discount_name != null)
+                    if (discountType != null)
                     {
                         try
                         {
                             //if there are no discounts
-                            if (order.Discounts.IsEmpty() || order.Discounts.All(d => d.DiscountType.Id != discount_name.Id))
+                            if (order.Discounts.IsEmpty() || order.Discounts.All(d => d.DiscountType.Id != discountType.Id))
                             {
-                                PluginContext.Operations.AddDiscount(discount_name, order, PluginContext.Operations.GetCaltezaUserCredentials());
-                                PluginContext.Log.Info($"К заказу {order.Number} применена скидка {discount_name.Name}");
-                                PluginContext.Operations.AddNotificationMessage($"К заказу {order.Number} применена скидка {discount_name.Name}");
+                                PluginContext.Operations.AddDiscount(discountType, order, PluginContext.Operations.GetCaltezaUserCredentials());
+                                PluginContext.Log.Info($"К заказу {order.Number} применена скидка {discountType.Name}");
+                                PluginContext.Operations.AddNotificationMessage($"К заказу {order.Number} применена скидка {discountType.Name}");
                             }                                                    
                         }
                         catch (Exception)
