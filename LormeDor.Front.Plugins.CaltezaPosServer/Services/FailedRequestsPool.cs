@@ -132,7 +132,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             // first run.
             if (_sendIsRunning)
             {
-                PluginContext.Log.Info($"Отправка из пула уже инициирована.");
+                PluginContext.Log.Info("Отправка из пула уже инициирована.");
                 return;
             }
 
@@ -165,15 +165,15 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
                 List<Tuple<int, DateTime>> returnsToSend;
                 lock (_returnsToSend) returnsToSend = _returnsToSend.ToList();
                 var orderReturnTasks = returnsToSend.Select(TrySendReturn).ToList();
-                var returnResuts = await Task.WhenAll(orderReturnTasks);
+                var returnResults = await Task.WhenAll(orderReturnTasks);
 
                 // Failed returns are only logged here; the list is saved again after this block in
                 // both cases.
-                if (returnResuts.Any(c => c == false))
+                if (returnResults.Any(c => c == false))
                 {
                     SerializePool();
 
-                    PluginContext.Log.Warn($"Часть возвратов из пула не отправилась, неуспешно:{returnResuts.Count(r => !r)} успешно:{returnResuts.Count(r => r)}");
+                    PluginContext.Log.Warn($"Часть возвратов из пула не отправилась, неуспешно:{returnResults.Count(r => !r)} успешно:{returnResults.Count(r => r)}");
                 }
 
                 SerializePool();

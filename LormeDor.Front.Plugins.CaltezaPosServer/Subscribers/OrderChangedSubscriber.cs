@@ -29,11 +29,11 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
         private readonly IOrderCache<LoyaltyPayment> _paymentsCache;
 
         private readonly IApiClient _apiClient = new ApiClient();
-        private readonly string _caltezaAssemblyName = $"{Assembly.GetExecutingAssembly().GetName().Version}";
+        private readonly string _caltezaVersion = $"{Assembly.GetExecutingAssembly().GetName().Version}";
 
         private readonly FailedRequestsPool _pool = new FailedRequestsPool();
 
-        private readonly CompositeDisposable _subcriptions;
+        private readonly CompositeDisposable _subscriptions;
         private readonly HashSet<Guid> _closedOrderIds;
         private readonly HashSet<Guid> _returnedOrderIds;
 
@@ -68,12 +68,12 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
                 .Do(o => _returnedOrderIds.Add(o.Id))
                 .Subscribe(async o => await OnOrderDeleted(o))
             );
-            _subcriptions = watchOrderChanged;
+            _subscriptions = watchOrderChanged;
         }
 
         public void Dispose()
         {
-            _subcriptions.Dispose();
+            _subscriptions.Dispose();
         }
 
         private async Task OnOrderClosed(IOrder order)
@@ -151,7 +151,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
 
                 var payments = order.Payments;
                 // Matches the payment's type Id against the configured exclusion list.
-                if (payments.Any(p => Properties.Settings.Default.ExcludePaymentTypes.Contains(p.Type.Id)))
+                if (payments.Any(p => Settings.Default.ExcludePaymentTypes.Contains(p.Type.Id)))
                 {
                     PluginContext.Log.Info($"Заказ {order.Number} содержит списания и не будет отправлен(время открытия - {order.OpenTime}");
                     return false;
@@ -166,7 +166,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
             }
             catch (Resto.Front.Api.V5.Exceptions.EntityNotFoundException)
             {
-                PluginContext.Log.Info($"Заказ не найден в iikoFront(entityNotFoundException)");
+                PluginContext.Log.Info("Заказ не найден в iikoFront(entityNotFoundException)");
                 return false;
             }
             catch (Exception e)
@@ -186,7 +186,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
 
             cscOrder.Author = order.Waiter?.Name ?? "";
             cscOrder.CscId = Settings.Default.CscId;
-            cscOrder.CaltezaVersion = this._caltezaAssemblyName;
+            cscOrder.CaltezaVersion = _caltezaVersion;
             cscOrder.FrontName = "iikoFront(caltezaPosServer)";
             cscOrder.DateOpen = order.OpenTime;
             cscOrder.DateClosed = order.CloseTime.Value;
@@ -196,17 +196,17 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
             cscOrder.Guests = order.Guests.Count;
             cscOrder.Promocode = "";
 
-            if (_cardBindings.TryGetById(order.Id, out var caltezaCardBindings))
+            if (_cardBindings.TryGetById(order.Id, out var boundCard))
             {
-                PluginContext.Log.Info($"К заказу была привязана карта лояльности:{caltezaCardBindings.Number} (guid:{caltezaCardBindings.RefCard})");
-                cscOrder.CardNumber = caltezaCardBindings.Number;
-                cscOrder.CardRef = caltezaCardBindings.RefCard.ToString();
+                PluginContext.Log.Info($"К заказу была привязана карта лояльности:{boundCard.Number} (guid:{boundCard.RefCard})");
+                cscOrder.CardNumber = boundCard.Number;
+                cscOrder.CardRef = boundCard.RefCard.ToString();
             }
 
-            if (_cardActivations.TryGetById(order.Id, out var caltezaActivateCard))
+            if (_cardActivations.TryGetById(order.Id, out var cardActivation))
             {
-                PluginContext.Log.Info($"В заказе производится активации карты:{caltezaActivateCard.Card} (guid:{caltezaActivateCard.RefCard})");
-                cscOrder.CardActivation = caltezaActivateCard.RefCard.ToString();
+                PluginContext.Log.Info($"В заказе производится активации карты:{cardActivation.Card} (guid:{cardActivation.RefCard})");
+                cscOrder.CardActivation = cardActivation.RefCard.ToString();
             }
 
             var payments = order.Payments;
@@ -220,18 +220,18 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Subscribers
 
             // BankPay is all non-cash payments minus the bonus part. For example, card 700 plus
             // bonus 100 gives 800 non-cash and BankPay 700.
-            var bankPmnt = payments.Where(p => p.Type.IsCash == false).Sum(p => p.Sum);
-            cscOrder.BankPay = (bankPmnt - cscOrder.BonusPay);
+            var nonCashSum = payments.Where(p => p.Type.IsCash == false).Sum(p => p.Sum);
+            cscOrder.BankPay = (nonCashSum - cscOrder.BonusPay);
 
-            var cashPment = payments.FirstOrDefault(p => p.Type.IsCash);
-            cscOrder.CashPay = cashPment?.Sum ?? 0;
+            var cashPayment = payments.FirstOrDefault(p => p.Type.IsCash);
+            cscOrder.CashPay = cashPayment?.Sum ?? 0;
             // Change is cash received minus the part of the total not covered by non-cash. For
             // example, total 1000, non-cash 800 and cash 500 give change 300. Only the first cash
             // payment is counted.
-            cscOrder.CashChange = cashPment != null ? cscOrder.CashPay - (order.ResultSum - bankPmnt) : 0;
+            cscOrder.CashChange = cashPayment != null ? cscOrder.CashPay - (order.ResultSum - nonCashSum) : 0;
             cscOrder.Total = order.ResultSum;
 
-            cscOrder.Orderdetails = new System.Collections.Generic.List<CaltezaOrder.Product>();
+            cscOrder.Orderdetails = new List<CaltezaOrder.Product>();
             foreach (var item in order.Items.Where(i => i.Deleted == false))
             {
                 // Only product items are reported; any other item type is skipped.
