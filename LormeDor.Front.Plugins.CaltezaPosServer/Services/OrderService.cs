@@ -73,13 +73,13 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             var newOrder = editSession.CreateOrder(GetIikoTablesById(bonusBuyOrder.TableId));
             var guest = editSession.AddOrderGuest(null, newOrder);
 
-            PluginContext.Log.Info($"Идет поиск бонусного продукта");
+            PluginContext.Log.Info("Идет поиск бонусного продукта");
             // Single throws unless exactly one active product name contains the configured bonus
             // product name.
             var bonusProduct = PluginContext.Operations.GetActiveProducts()
                 .Single(p => p.Name.Contains(Settings.Default.BonusProductName));
 
-            PluginContext.Log.Info($"Добавляются продукты в заказ");
+            PluginContext.Log.Info("Добавляются продукты в заказ");
             var size = PluginContext.Operations.GetProductSizeById(bonusProduct.Id);
 
             // Bonus amounts are split into lines of at most 999 units each. For example, 2500
@@ -123,14 +123,14 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             var newOrder = editSession.CreateOrder(GetIikoTablesById(cardActivationOrder.TableId));
             var guest = editSession.AddOrderGuest(null, newOrder);
 
-            PluginContext.Log.Info($"Идет поиск продукта для карты");
+            PluginContext.Log.Info("Идет поиск продукта для карты");
             // The card product is chosen by matching its price to the card's value, with both
             // truncated to int. For example, a card value of 500.9 matches a product priced 500.
             var cardProduct = PluginContext.Operations.GetActiveProducts()
                 .Where(p => p.Name.Contains(Settings.Default.CscCardProductName))
                 .Single(p => (int)p.Price == (int)card.Value);
 
-            PluginContext.Log.Info($"Добавляются продукты в заказ");
+            PluginContext.Log.Info("Добавляются продукты в заказ");
             var size = PluginContext.Operations.GetProductSizeById(cardProduct.Id);
             editSession.AddOrderProductItem(1, cardProduct, newOrder, guest, size, OrderItemCourse.Main);
 
@@ -168,7 +168,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
 
             var editSession = PluginContext.Operations.CreateEditSession();
 
-            PluginContext.Log.Info($"Идет поиск продукта для бонусов");
+            PluginContext.Log.Info("Идет поиск продукта для бонусов");
             var bonusProduct = PluginContext.Operations.GetActiveProducts().Single(p => p.Name.Contains(Settings.Default.BonusProductName));
             var size = PluginContext.Operations.GetProductSizeById(bonusProduct.Id);
 
@@ -216,7 +216,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
 
             var editSession = PluginContext.Operations.CreateEditSession();
 
-            PluginContext.Log.Info($"Идет поиск продукта для активации карты");
+            PluginContext.Log.Info("Идет поиск продукта для активации карты");
             var cardProduct = PluginContext.Operations.GetActiveProducts()
                 .Where(p => p.Name.Contains(Settings.Default.CscCardProductName))
                 .Single(p => (int)p.Price == (int)card.Value);
@@ -288,9 +288,9 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
 
             // Picks the first active common order type. If none exists, the order keeps its
             // default type.
-            var deliveryOrderType = orderTypes.FirstOrDefault(t => t.IsActive && t.OrderServiceType == OrderServiceType.Common);
-            if (deliveryOrderType != null)
-                editSession.SetOrderType(deliveryOrderType, newOrder);
+            var commonOrderType = orderTypes.FirstOrDefault(t => t.IsActive && t.OrderServiceType == OrderServiceType.Common);
+            if (commonOrderType != null)
+                editSession.SetOrderType(commonOrderType, newOrder);
         }
 
         /// <summary>
@@ -354,9 +354,8 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             foreach (var item in order.Items)
                 if (item is IOrderProductItem productItem) orderItems.Add(productItem);
 
-            if (orderItems != null)
-                if (orderItems.Any(p => p.Product.Name.Contains(Settings.Default.BonusProductName)))
-                    throw new InvalidOperationException("Покупка бонусов за бонусы запрещена");
+            if (orderItems.Any(p => p.Product.Name.Contains(Settings.Default.BonusProductName)))
+                throw new InvalidOperationException("Покупка бонусов за бонусы запрещена");
         }
 
         /// <summary>
