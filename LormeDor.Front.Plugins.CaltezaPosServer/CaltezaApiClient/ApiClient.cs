@@ -119,12 +119,10 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.CaltezaApiClient
             Guid refCard;
             if (Guid.TryParse(cardInput, out refCard))
             {
-                var cardById = await GetCardByGuid(refCard);
-                return cardById;
+                return await GetCardByGuid(refCard);
             }
 
-            var cardByNumber = await GetCardByNumber(cardInput);
-            return cardByNumber;
+            return await GetCardByNumber(cardInput);
         }
 
         /// <summary>
@@ -159,10 +157,9 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.CaltezaApiClient
         /// </summary>
         public override string ToString()
         {
-            var builder = new StringBuilder();
-            return builder.Append("Код ошибки:").Append(HttpStatusCode).AppendLine()
-                          .Append("Ответ от сервера:").AppendLine(Message)
-                          .AppendLine(base.ToString()).ToString();
+            return new StringBuilder().Append("Код ошибки:").Append(HttpStatusCode).AppendLine()
+                                      .Append("Ответ от сервера:").AppendLine(Message)
+                                      .AppendLine(base.ToString()).ToString();
         }
     }
 

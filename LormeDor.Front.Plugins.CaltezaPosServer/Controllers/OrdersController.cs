@@ -36,7 +36,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Controllers
             try
             {
                 // The new order id is not returned to the caller; only a confirmation message is.
-                var orderId = await _orderService.CreateOrderForBonuses(bonusBuyOrder);
+                await _orderService.CreateOrderForBonuses(bonusBuyOrder);
                 return Ok(new Response("Успешно создан заказ для начисления бонусов."));
             }
             catch (HttpRequestException e)
@@ -62,7 +62,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Controllers
         {
             try
             {
-                var orderId = await _orderService.CreateOrderForCardActivation(cardActivationOrder);
+                await _orderService.CreateOrderForCardActivation(cardActivationOrder);
                 return Ok(new Response("Успешно создан заказ для активации карты."));
             }
             catch (HttpRequestException e)

@@ -21,7 +21,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
         #region Fields
 
         /// <summary>
-        /// Кэщр с данными
+        /// Кэш с данными
         /// </summary>
         private ConcurrentDictionary<Guid, T> _cache = new ConcurrentDictionary<Guid, T>();
 
@@ -147,7 +147,7 @@ namespace LormeDor.Front.Plugins.CaltezaPosServer.Services
             _cache.Keys.Select(k => PluginContext.Operations.TryGetOrderById(k))
                        .Where(o => o != null)
                        .Where(o => o.Status == OrderStatus.Closed || o.Status == OrderStatus.Deleted)
-                       .ForEach(o => _cache.TryRemove(o.Id, out var removed));
+                       .ForEach(o => _cache.TryRemove(o.Id, out _));
             
             // The file is rewritten after the cleanup so removed orders do not come back on the
             // next load.
